@@ -42,7 +42,7 @@ namespace DirectShowValidation
             }
             finally
             {
-                if (mediaDetEx != null)
+                if (mediaDetEx != null && Marshal.IsComObject(mediaDetEx))
                 {
                     Marshal.FinalReleaseComObject(mediaDetEx);
                 }

@@ -1,0 +1,7 @@
+namespace AudioPlayerContract
+{
+    public interface IFactory
+    {
+        IAudioPlayer CreateAudioPlayer();
+    }
+}
