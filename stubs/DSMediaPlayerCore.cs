@@ -90,8 +90,9 @@ namespace DSMediaPlayerCore
             RiffChunk riff = RiffChunk.Read(fileName);
             RiffChunk format = riff?.Type == "WAVE" ? riff.Children.FirstOrDefault(chunk => chunk.Id == "fmt ") : null;
             RiffChunk samples = format?.Size >= 16 ? riff.Children.FirstOrDefault(chunk => chunk.Id == "data") : null;
+            UInt32 averageBytesPerSecond = samples == null ? 0 : format.ReadUInt32(8);
 
-            if (samples == null || format.ReadUInt32(8) == 0)
+            if (averageBytesPerSecond == 0)
             {
                 return new FileLoadResult(MediaDetExClass.VFW_E_UNSUPPORTED_STREAM,
                     "The file is not a RIFF WAVE file with a format and a data chunk.");
@@ -100,7 +101,7 @@ namespace DSMediaPlayerCore
             lock (sync)
             {
                 UnloadFile();
-                FileDuration = samples.Size * 10_000_000L / format.ReadUInt32(8);
+                FileDuration = samples.Size * 10_000_000L / averageBytesPerSecond;
             }
 
             return new FileLoadResult(0, null);

@@ -49,8 +49,8 @@ namespace Tests
         [Fact]
         public void IsAudioFileValidAcceptsOnlyASingleWaveStream()
         {
-            Assert.True(audioPlayer.IsAudioFileValid(WriteWave(1)));
-            Assert.True(audioPlayer.IsAudioFileValid(new FileInfo(WriteWave(1))));
+            Assert.True(audioPlayer.IsAudioFileValid(WriteWave()));
+            Assert.True(audioPlayer.IsAudioFileValid(new FileInfo(WriteWave())));
             Assert.False(audioPlayer.IsAudioFileValid(WriteAvi("vids")));
             Assert.False(audioPlayer.IsAudioFileValid(WriteAvi("auds", "vids")));
         }
@@ -70,7 +70,7 @@ namespace Tests
         [Fact]
         public void LoadAudioFileRejectsWhatTheValidatorOrTheCoreCannotTake()
         {
-            audioPlayer.LoadAudioFile(WriteWave(1));
+            audioPlayer.LoadAudioFile(WriteWave());
 
             var notSupported = Assert.Throws<AudioPlayerContract.FileNotSupportedException>(
                 () => audioPlayer.LoadAudioFile(WriteAvi("vids")));
@@ -86,7 +86,7 @@ namespace Tests
             Assert.Throws<FileNotLoadedException>(() => audioPlayer.UnloadAudioFile());
             Assert.Throws<FileNotLoadedException>(() => audioPlayer.PlayAudio(1));
 
-            audioPlayer.LoadAudioFile(new FileInfo(WriteWave(1)));
+            audioPlayer.LoadAudioFile(new FileInfo(WriteWave()));
             audioPlayer.UnloadAudioFile();
 
             Assert.Throws<FileNotLoadedException>(() => audioPlayer.UnloadAudioFile());
@@ -95,7 +95,7 @@ namespace Tests
         [Fact]
         public void PlayAudioRepeatsTheFileUntilTheDurationThenCompletesOnce()
         {
-            audioPlayer.LoadAudioFile(WriteWave(1));
+            audioPlayer.LoadAudioFile(WriteWave());
             Play(2);
 
             Assert.True(finished.WaitOne(TimeSpan.FromSeconds(10)));
@@ -108,7 +108,7 @@ namespace Tests
         [Fact]
         public void StopAudioStopsWithoutCompleting()
         {
-            audioPlayer.LoadAudioFile(WriteWave(1));
+            audioPlayer.LoadAudioFile(WriteWave());
             Play(10);
             Thread.Sleep(500);
             audioPlayer.StopAudio();
@@ -121,7 +121,7 @@ namespace Tests
         [Fact]
         public void ResetPlayDurationCountsTheDurationAgain()
         {
-            audioPlayer.LoadAudioFile(WriteWave(1));
+            audioPlayer.LoadAudioFile(WriteWave());
             Play(2);
             Thread.Sleep(1500);
             audioPlayer.ResetPlayDuration();
@@ -134,7 +134,7 @@ namespace Tests
         [Fact]
         public void DisposeDuringPlayEndsItWithoutEvents()
         {
-            audioPlayer.LoadAudioFile(WriteWave(1));
+            audioPlayer.LoadAudioFile(WriteWave());
             Play(2);
             audioPlayer.Dispose();
 
@@ -162,11 +162,11 @@ namespace Tests
             }
         }
 
-        // A mono 8-bit PCM WAVE file at 8000 bytes a second.
-        private String WriteWave(Int32 seconds)
+        // A one-second mono 8-bit PCM WAVE file, 8000 bytes a second.
+        private String WriteWave()
         {
             Byte[] format = { 1, 0, 1, 0, 0x40, 0x1F, 0, 0, 0x40, 0x1F, 0, 0, 1, 0, 8, 0 };
-            return WriteFile(".wav", Chunk("RIFF", Ascii("WAVE"), Chunk("fmt ", format), Chunk("data", new Byte[8000 * seconds])));
+            return WriteFile(".wav", Chunk("RIFF", Ascii("WAVE"), Chunk("fmt ", format), Chunk("data", new Byte[8000])));
         }
 
         // An AVI file with one stream header for each stream type given ("auds", "vids").
