@@ -26,8 +26,7 @@ namespace DSPlayerBasedAudioPlayer
         [MethodImpl(MethodImplOptions.NoInlining)]
         public IAudioPlayer CreateAudioPlayer()
         {
-            var audioPlayer = new DirectShowAudioPlayer();
-            return audioPlayer;
+            return new DirectShowAudioPlayer();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -19,8 +19,7 @@ namespace DSPlayerBasedAudioPlayer.Properties {
         internal static System.Resources.ResourceManager ResourceLookup {
             get {
                 if (object.ReferenceEquals(resourceMan, null)) {
-                    System.Resources.ResourceManager o = new System.Resources.ResourceManager("DSPlayerBasedAudioPlayer.Properties.Resources", typeof(Resources).Assembly);
-                    resourceMan = o;
+                    resourceMan = new System.Resources.ResourceManager("DSPlayerBasedAudioPlayer.Properties.Resources", typeof(Resources).Assembly);
                 }
                 return resourceMan;
             }

@@ -88,13 +88,7 @@ namespace DirectShowValidation
             (System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private static Guid GetFormatType(IMediaDetEx mediaDetEx)
         {
-            _AMMediaType mediaType;
-
-            mediaType = GetStreamMediaType(mediaDetEx);
-
-            var formatType = mediaType.formattype;
-
-            return formatType;
+            return GetStreamMediaType(mediaDetEx).formattype;
         }
 
         [System.Runtime.CompilerServices.MethodImpl
