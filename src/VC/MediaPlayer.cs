@@ -269,7 +269,7 @@ namespace AudioPlayerImpl
         public void Dispose()
         {
             Dispose(disposing: true);
-            GC.SuppressFinalize(obj: this);
+            GC.SuppressFinalize(this);
         }
 
         [System.Runtime.CompilerServices.MethodImpl
@@ -387,7 +387,7 @@ namespace AudioPlayerImpl
         {
             lock (playingStartedLock)
             {
-                playingStartedHandler?.Invoke(sender: this, e: args);
+                playingStartedHandler?.Invoke(this, args);
             }
         }
 
@@ -397,7 +397,7 @@ namespace AudioPlayerImpl
         {
             lock (playingStoppedLock)
             {
-                playingStoppedHandler?.Invoke(sender: this, e: args);
+                playingStoppedHandler?.Invoke(this, args);
             }
         }
 
@@ -407,7 +407,7 @@ namespace AudioPlayerImpl
         {
             lock (playingCompletedLock)
             {
-                playingCompletedHandler?.Invoke(sender: this, e: args);
+                playingCompletedHandler?.Invoke(this, args);
             }
         }
     }

@@ -74,7 +74,7 @@ namespace DirectShowValidation
             (System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private static Boolean HasSingleWaveStream(IMediaDetEx mediaDetEx)
         {
-            return GetOutputStreamCount(mediaDetEx) == 1 ? IsWaveFormat(mediaDetEx) : false;
+            return GetOutputStreamCount(mediaDetEx) == 1 && IsWaveFormat(mediaDetEx);
         }
 
         [System.Runtime.CompilerServices.MethodImpl
