@@ -101,7 +101,7 @@ namespace DSMediaPlayerCore
             lock (sync)
             {
                 UnloadFile();
-                FileDuration = samples.Size * 10_000_000L / averageBytesPerSecond;
+                FileDuration = samples.Size * TimeSpan.TicksPerSecond / averageBytesPerSecond;
             }
 
             return new FileLoadResult(0, null);

@@ -218,8 +218,8 @@ namespace AudioPlayerImpl
             (System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private Boolean IsPlayDurationReached(Int64 currentPosition)
         {
-            return (currentPosition >= playDurationInSeconds * 10_000_000) ||
-                   (elapsedDuration + currentPosition >= playDurationInSeconds * 10_000_000);
+            return (currentPosition >= playDurationInSeconds * TimeSpan.TicksPerSecond) ||
+                   (elapsedDuration + currentPosition >= playDurationInSeconds * TimeSpan.TicksPerSecond);
         }
 
         [System.Runtime.CompilerServices.MethodImpl
