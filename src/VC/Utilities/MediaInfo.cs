@@ -108,9 +108,9 @@ namespace DirectShowValidation
             (System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private static Boolean IsAudioServiceRunning()
         {
-            using (var wasController = new ServiceController("Audiosrv"))
+            using (var audioServiceController = new ServiceController("Audiosrv"))
             {
-                switch (wasController.Status)
+                switch (audioServiceController.Status)
                 {
                     case ServiceControllerStatus.Stopped:
                         return false;
