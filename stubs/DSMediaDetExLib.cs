@@ -1,5 +1,5 @@
 // Stand-in for DSMediaDetExLib, the COM interop library of DirectShow's media detector (Windows only):
-// reads the streams of RIFF WAVE and AVI files itself. Only the members MediaInfo.cs calls.
+// reads the streams of RIFF WAVE and AVI files itself. Only the members FormatValidator.cs calls.
 using System;
 using System.Linq;
 using System.Runtime.CompilerServices;

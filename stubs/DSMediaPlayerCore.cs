@@ -1,6 +1,6 @@
 // Stand-in for DSMediaPlayerCore, the DirectShow playback engine that renders audio on Windows. It is silent
 // (no audio device here) and keeps real time: a timer reports the position reached by the clock. It reads the
-// duration from the file's RIFF WAVE header. Only the members MediaPlayer.cs uses.
+// duration from the file's RIFF WAVE header. Only the members DirectShowAudioPlayer.cs uses.
 using System;
 using System.Diagnostics;
 using System.Linq;

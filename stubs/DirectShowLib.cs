@@ -1,4 +1,4 @@
-// Stand-in for DirectShowLib (DirectShow.NET), which no registry here serves: only the members MediaInfo.cs calls.
+// Stand-in for DirectShowLib (DirectShow.NET), which no registry here serves: only the members FormatValidator.cs calls.
 using System;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
